@@ -11,24 +11,19 @@ namespace Zenvibex.MobEl.ChargingStation.Common
         public static void Info(ZenvibexLogger log, string message, params object[] args)
         {
             log.Info(message, args);
-            Console.WriteLine(Format(message, args));
+            Console.WriteLine(ZenvibexLogger.Format(message, args));
         }
 
         public static void Debug(ZenvibexLogger log, string message, params object[] args)
         {
             log.Debug(message, args);
-            Console.WriteLine(Format(message, args));
+            Console.WriteLine(ZenvibexLogger.Format(message, args));
         }
 
         public static void Error(ZenvibexLogger log, string message, params object[] args)
         {
             log.Error(message, args);
-            Console.WriteLine(Format(message, args));
-        }
-
-        private static string Format(string message, object[] args)
-        {
-            return args != null && args.Length > 0 ? string.Format(message, args) : message;
+            Console.WriteLine(ZenvibexLogger.Format(message, args));
         }
 
         public static float KWhToAmpers(float power, float voltage, bool threePhase)

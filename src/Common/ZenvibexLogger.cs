@@ -49,10 +49,15 @@ namespace Zenvibex.MobEl.ChargingStation.Common
         public void WarnException(string message, Exception exception) { Write(LevelEnum.WARN, message + " " + exception, null); }
         public void ErrorException(string message, Exception exception) { Write(LevelEnum.ERROR, message + " " + exception, null); }
 
+        /// <summary>The message is formatted only when arguments are given.</summary>
+        internal static string Format(string message, object[] args)
+        {
+            return args != null && args.Length > 0 ? string.Format(message, args) : message;
+        }
+
         private void Write(LevelEnum messageLevel, string message, object[] args)
         {
-            if (args != null && args.Length > 0)
-                message = string.Format(message, args);
+            message = Format(message, args);
             lock (sync)
             {
                 if (writer != null && messageLevel >= level)
