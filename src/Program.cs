@@ -266,6 +266,7 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
         {
             bool makeVerboseLogs = false;
             bool installationSuccess = false;
+            bool uploadMode = false;
             IOController io = null;
             try
             {
@@ -288,6 +289,7 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                 // into its bootloader and routes the I/O to upload mode. waitMs gives the
                 // bootloader time to come up before the upload.
                 _modbus.PresetSingleRegister(10, 44, slaveAddress);
+                uploadMode = true;
                 string fromPath = path;
                 storedLog.Info("Uploading {0} to slave {1}", fromPath, slaveAddress);
                 Thread.Sleep(waitMs);
@@ -300,7 +302,7 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                     fileStream.Read(firmwareData, 0, firmwareData.Length);
                 }
                 // The previous flag is saved so the finally block can restore it even when Send
-                // throws.
+                // throws; the finally block also leaves upload mode when the upload did not.
                 makeVerboseLogs = _modbus.MakeVerboseLogs;
                 _modbus.MakeVerboseLogs = true;
                 storedLog.Info("There should be no writing through _modbus while _xModem is using serial port. But just in case there is writing, MakeVerboseLogs has been enabled on _modbus");
@@ -308,6 +310,7 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                 Utils.Info(storedLog, "XModem sent {0} bytes", bytesWritten);
                 _modbus.MakeVerboseLogs = makeVerboseLogs;
                 // Writing 0 to the same register leaves upload mode.
+                uploadMode = false;
                 _modbus.PresetSingleRegister(10, 44, 0);
                 if (bytesWritten > 0)
                 {
@@ -340,6 +343,10 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
             finally
             {
                 _modbus.MakeVerboseLogs = makeVerboseLogs;
+                if (uploadMode)
+                {
+                    _modbus.PresetSingleRegister(10, 44, 0);
+                }
             }
             return installationSuccess;
         }
@@ -402,7 +409,8 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                 {
                     storedLog.ErrorException("", exception);
                 }
-                BackupAndUpdateChStatSettings();
+                // The settings were backed up above, before the migration wrote them.
+                UpdateChStatSettings();
             }
             else
             {

@@ -49,7 +49,9 @@ namespace Installer.Tests
                     + "<InstFolder><FullName>" + package + "/App</FullName><Files><InstFile><FullName>" + package + "/App/a.txt</FullName></InstFile></Files><Folders>"
                     + "<InstFolder><FullName>" + package + "/App/Bin</FullName><Files><InstFile><FullName>" + package + "/App/Bin/b.dll</FullName></InstFile></Files></InstFolder>"
                     + "</Folders></InstFolder></Folders></InstFolder>");
+                string oldSettings = station.Read(Station.Settings);
                 station.Run();
+                Assert.Equal(oldSettings, station.Read(Station.Settings + ".bak"));
                 Assert.Equal("new a", station.Read("App/a.txt"));
                 Assert.Equal("b", station.Read("App/Bin/b.dll"));
                 string settings = station.Read(Station.Settings);
@@ -77,14 +79,17 @@ namespace Installer.Tests
             {
                 File.WriteAllBytes(station.Root + "/meter.bin", meterFirmware);
                 File.WriteAllBytes(station.Root + "/io.bin", ioFirmware);
-                station.Write(Station.JobList, "FirmwareMeterSocket1=meter.bin\nFirmwareIOController=io.bin\nFirmwareMeterSocket2=meter.bin\n");
+                station.Write(Station.JobList, "FirmwareMeterSocket1=meter.bin\nFirmwareIOController=io.bin\nFirmwareMeterSocket2=meter.bin\nFirmware=missing.bin\n");
                 station.Run();
                 Assert.Equal(meterFirmware, File.ReadAllBytes(station.Root + "/slave5.bin"));
                 Assert.Equal(ioFirmware, File.ReadAllBytes(station.Root + "/slave20.bin"));
                 Assert.False(File.Exists(station.Root + "/slave2.bin"));
-                Assert.Contains("slave 5: bootloader connected with key 99", station.DevicesOutput());
+                string devices = station.DevicesOutput();
+                Assert.Contains("slave 5: bootloader connected with key 99", devices);
+                // The upload that failed on its missing file still left upload mode.
+                Assert.StartsWith("0\n", devices.Substring(devices.LastIndexOf("slave 44: function 6 register 10 value ") + 39));
                 Assert.Contains("<Status>PartiallyCompleted</Status>", station.Read(Station.State));
-                Assert.Contains("ErrorDuringInstallation\t\t2 out of 3 items were installed.", station.Read(Station.Events));
+                Assert.Contains("ErrorDuringInstallation\t\t2 out of 4 items were installed.", station.Read(Station.Events));
             }
         }
 
