@@ -87,7 +87,8 @@ namespace Installer.Tests
                 string devices = station.DevicesOutput();
                 Assert.Contains("slave 5: bootloader connected with key 99", devices);
                 // The upload that failed on its missing file still left upload mode.
-                Assert.StartsWith("0\n", devices.Substring(devices.LastIndexOf("slave 44: function 6 register 10 value ") + 39));
+                string routerWrite = "slave 44: function 6 register 10 value ";
+                Assert.StartsWith("0\n", devices.Substring(devices.LastIndexOf(routerWrite) + routerWrite.Length));
                 Assert.Contains("<Status>PartiallyCompleted</Status>", station.Read(Station.State));
                 Assert.Contains("ErrorDuringInstallation\t\t2 out of 4 items were installed.", station.Read(Station.Events));
             }
