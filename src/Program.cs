@@ -76,19 +76,19 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                 Utils.Debug(storedLog, "requiredInstallations = " + requiredInstallations);
                 int successfulInstallations = 0;
                 bool updateAllowedByBootloader = false;
-                byte ming, mini, xModemMajor, xModemMini;
-                bool version = _modbus.GetRawVersionOfSlave(ChStatSettings.Current.IEC61851SlaveNumber, out ming, out mini, out xModemMajor, out xModemMini);
-                // The condition parses as (version && ming > 3) || (ming == 3 && mini >= 2), so a
-                // 3.2 or later reading passes even when version is false. Any other reading marks
+                byte major, minor, xModemMajor, xModemMini;
+                bool versionRead = _modbus.GetRawVersionOfSlave(ChStatSettings.Current.IEC61851SlaveNumber, out major, out minor, out xModemMajor, out xModemMini);
+                // The condition parses as (versionRead && major > 3) || (major == 3 && minor >= 2), so
+                // a 3.2 or later reading passes even when versionRead is false. Any other reading marks
                 // every pending job Failed and installs nothing.
-                if (version && ming > 3 || ming == 3 && mini >= 2)
+                if (versionRead && major > 3 || major == 3 && minor >= 2)
                 {
-                    storedLog.Info("IEC version {0}.{1})", ming, mini);
+                    storedLog.Info("IEC version {0}.{1})", major, minor);
                     updateAllowedByBootloader = true;
                 }
                 else
                 {
-                    Utils.Error(storedLog, string.Format("Can't install upgrade, because of possible bootloader issue ( IEC version {0}.{1})", ming, mini));
+                    Utils.Error(storedLog, string.Format("Can't install upgrade, because of possible bootloader issue ( IEC version {0}.{1})", major, minor));
                     foreach (InstallationDetails inst in pendingDetails)
                     {
                         inst.Status = SwInstallationStatusEnum.Failed;
@@ -563,7 +563,7 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
             {
                 sr = File.OpenText(settingsFile);
                 string s = null;
-                int problematicChSpot = -1;
+                int socketIdx = -1;
                 Regex regex = new Regex("<MaxChargingPowerKWh>((?:\\d*\\.)?\\d+)<\\/MaxChargingPowerKWh>");
                 while ((s = sr.ReadLine()) != null)
                 {
@@ -572,14 +572,14 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                     {
                         if (s == "<SocketCode>1</SocketCode>")
                         {
-                            problematicChSpot = 0;
+                            socketIdx = 0;
                         }
                         else if (s == "<SocketCode>2</SocketCode>")
                         {
-                            problematicChSpot = 1;
+                            socketIdx = 1;
                         }
                     }
-                    if (problematicChSpot < 0)
+                    if (socketIdx < 0)
                     {
                         continue;
                     }
@@ -601,8 +601,8 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                     {
                         storedLog.ErrorException("Couldn't parse " + kwhString + " into float", e);
                     }
-                    storedLog.Debug("MaxChargingPowerKWh on socket idx{0} = {1}", problematicChSpot, kwh);
-                    maxChargingPowerKWh[problematicChSpot] = kwh;
+                    storedLog.Debug("MaxChargingPowerKWh on socket idx{0} = {1}", socketIdx, kwh);
+                    maxChargingPowerKWh[socketIdx] = kwh;
                 }
             }
             catch (Exception exception)
@@ -619,28 +619,28 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
             if (maxChargingPowerKWhWasFound)
             {
                 storedLog.Debug("maxChargingPowerKWhWasFound, fixing CustomMaxCurrentForSocket...");
-                int temp = 0;
+                int maxCurrentForStation = 0;
                 // Assumes ChargingSpots has at least two entries, in socket order. A socket
                 // without a positive value gets 10 A. The station maximum becomes the sum of both
                 // sockets; for example, with no values found on either socket it is 10 + 10 = 20.
                 for (int socketNum = 0; socketNum < 2; socketNum++)
                 {
-                    ChStatSettings.ChSpotSettings psp = ChStatSettings.Current.ChargingSpots[socketNum];
+                    ChStatSettings.ChSpotSettings spot = ChStatSettings.Current.ChargingSpots[socketNum];
                     int customMaxCurrentForSocket = 10;
                     if (maxChargingPowerKWh[socketNum] > 0f)
                     {
                         // Power is converted to amperes at 230 V, single-phase or three-phase as
                         // the spot is configured, and truncated to an int.
-                        customMaxCurrentForSocket = (int)Utils.KWhToAmpers(maxChargingPowerKWh[socketNum], 230f, psp.IsChargingPowerThreePhase);
+                        customMaxCurrentForSocket = (int)Utils.KWhToAmpers(maxChargingPowerKWh[socketNum], 230f, spot.IsChargingPowerThreePhase);
                     }
-                    psp.CustomMaxCurrentForSocket = customMaxCurrentForSocket;
+                    spot.CustomMaxCurrentForSocket = customMaxCurrentForSocket;
                     storedLog.Debug("Setting CustomMaxCurrentForSocket on socket idx{0} = {1}", socketNum, customMaxCurrentForSocket);
-                    temp += customMaxCurrentForSocket;
-                    psp.MinChargingCurrentThreePhase = 6;
+                    maxCurrentForStation += customMaxCurrentForSocket;
+                    spot.MinChargingCurrentThreePhase = 6;
                     storedLog.Debug("Setting MinChargingCurrentThreePhase to 6A");
                 }
-                ChStatSettings.Current.MaxCurrentForStation = temp;
-                storedLog.Debug("Setting MaxCurrentForStation to" + temp);
+                ChStatSettings.Current.MaxCurrentForStation = maxCurrentForStation;
+                storedLog.Debug("Setting MaxCurrentForStation to" + maxCurrentForStation);
                 ChStatSettings.Current.WriteToFile(storedLog);
             }
         }
