@@ -35,7 +35,7 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
         private static void Main(string[] args)
         {
             ZenvibexLogger.SetLoggerName("Installer", ZenvibexLogger.LevelEnum.DEBUG);
-            Utils.Info(storedLog, "Installer 2.0.3.0 started", new object[0]);
+            Utils.Info(storedLog, "Installer 2.0.3.0 started");
             LcdHelper.WriteFullScreen(language.CultureName, language.FullLcd_PleaseWait, new string[0]);
             byte[] messageBuffer = new byte[8];
             byte[] response = null;
@@ -63,15 +63,11 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                 List<InstallationDetails> details = StationState.Current.SwInstallation.Details;
                 // Failed jobs count as pending, so a job that failed on an earlier run is retried
                 // on the next run.
-                Func<InstallationDetails, bool> isPending = delegate(InstallationDetails inst)
-                {
-                    return inst.Status == SwInstallationStatusEnum.Pending || inst.Status == SwInstallationStatusEnum.Failed;
-                };
                 // pendingDetails is a deferred query re-evaluated on each use. Count() runs before
                 // any status changes, so requiredInstallations holds the number of jobs to
                 // attempt. The loops below re-filter, and that is harmless only because they set
                 // the statuses the filter tests.
-                IEnumerable<InstallationDetails> pendingDetails = details.Where(isPending);
+                IEnumerable<InstallationDetails> pendingDetails = details.Where(inst => inst.Status == SwInstallationStatusEnum.Pending || inst.Status == SwInstallationStatusEnum.Failed);
                 int requiredInstallations = pendingDetails.Count();
                 Utils.Debug(storedLog, "requiredInstallations = " + requiredInstallations);
                 int successfulInstallations = 0;
@@ -137,14 +133,9 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                                 }
                             case InstallationTargetEnum.FirmwareMeterSocket1:
                                 {
-                                    ChStatSettings.ChSpotSettings[] chargingSpots = ChStatSettings.Current.ChargingSpots;
-                                    Func<ChStatSettings.ChSpotSettings, bool> isSocket1 = delegate(ChStatSettings.ChSpotSettings cs)
-                                    {
-                                        return cs.SocketCode == "1";
-                                    };
                                     // If no spot has this socket code, the meter is assumed to sit
                                     // at slave 1. Socket 2 falls back to slave 2 in the same way.
-                                    ChStatSettings.ChSpotSettings spot = chargingSpots.Where(isSocket1).FirstOrDefault();
+                                    ChStatSettings.ChSpotSettings spot = ChStatSettings.Current.ChargingSpots.FirstOrDefault(cs => cs.SocketCode == "1");
                                     if (spot == null)
                                         slaveNumber = 1;
                                     else
@@ -157,12 +148,7 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                                 }
                             case InstallationTargetEnum.FirmwareMeterSocket2:
                                 {
-                                    ChStatSettings.ChSpotSettings[] chargingSpots = ChStatSettings.Current.ChargingSpots;
-                                    Func<ChStatSettings.ChSpotSettings, bool> isSocket2 = delegate(ChStatSettings.ChSpotSettings cs)
-                                    {
-                                        return cs.SocketCode == "2";
-                                    };
-                                    ChStatSettings.ChSpotSettings spot = chargingSpots.Where(isSocket2).FirstOrDefault();
+                                    ChStatSettings.ChSpotSettings spot = ChStatSettings.Current.ChargingSpots.FirstOrDefault(cs => cs.SocketCode == "2");
                                     if (spot == null)
                                         slaveNumber = 2;
                                     else
@@ -290,11 +276,10 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                 // bootloader time to come up before the upload.
                 _modbus.PresetSingleRegister(10, 44, slaveAddress);
                 uploadMode = true;
-                string fromPath = path;
-                storedLog.Info("Uploading {0} to slave {1}", fromPath, slaveAddress);
+                storedLog.Info("Uploading {0} to slave {1}", path, slaveAddress);
                 Thread.Sleep(waitMs);
                 byte[] firmwareData;
-                using (FileStream fileStream = File.OpenRead(fromPath))
+                using (FileStream fileStream = File.OpenRead(path))
                 {
                     firmwareData = new byte[fileStream.Length];
                     // The whole image is loaded into memory. A single Read call is trusted to fill
@@ -425,17 +410,16 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
         /// </summary>
         private static void BackupAndUpdateChStatSettings()
         {
-            string sourcePath = settingsFile;
             string settingsBackupPath = settingsDir + "ChargingStationSettings.xml.bak";
             try
             {
-                if (File.Exists(sourcePath))
+                if (File.Exists(settingsFile))
                 {
                     if (File.Exists(settingsBackupPath))
                     {
                         File.Delete(settingsBackupPath);
                     }
-                    File.Copy(sourcePath, settingsBackupPath);
+                    File.Copy(settingsFile, settingsBackupPath);
                 }
             }
             catch (Exception exception)
@@ -474,11 +458,8 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                             }
                             // Only the first two parts are used, so "DNS=a=b" sets DNS to "a".
                             // Lines without '=' are skipped.
-                            string[] data = s.Split(new char[]
-                            {
-                                '='
-                            });
-                            if (data.Count<string>() < 2)
+                            string[] data = s.Split('=');
+                            if (data.Length < 2)
                             {
                                 storedLog.Warn("Line doesn't have the correct format: " + s);
                                 continue;
@@ -700,7 +681,7 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                 XmlReaderSettings readerSettings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
                 using (XmlReader reader = XmlReader.Create(fileStream, readerSettings))
                 {
-                    ins = (ser.Deserialize(reader) as InstFolder);
+                    ins = ser.Deserialize(reader) as InstFolder;
                 }
             }
             finally
@@ -713,10 +694,9 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
 
         public static bool CopyFolder(InstFolder sourceFolder, string sourceRoot)
         {
-            string destFolder = "";
             // The destination is the source path with every occurrence of sourceRoot removed. For
             // example, root "\A\Inst" and folder "\A\Inst\App\Bin" give "\App\Bin".
-            destFolder = sourceFolder.FullName.Replace(sourceRoot, "");
+            string destFolder = sourceFolder.FullName.Replace(sourceRoot, "");
             if (!Directory.Exists(destFolder))
             {
                 try
@@ -732,13 +712,13 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
             }
             bool success = true;
             Utils.Info(storedLog, "Destination: " + destFolder);
-            string[] sourceFiles = sourceFolder.Files.Select((InstFile f) => f.FullName).ToArray<string>();
+            string[] sourceFiles = sourceFolder.Files.Select(f => f.FullName).ToArray();
             string[] destFiles = Directory.GetFiles(destFolder);
             // These two comparisons only log differences between the job list and the destination;
             // they never change the result.
             for (int i = 0; i < sourceFiles.Length; i++)
             {
-                int numOfDestinationFilesWithSameName = destFiles.Where((string f) => f.ToLower() == sourceFiles[i].Replace(sourceRoot, "").ToLower()).Count<string>();
+                int numOfDestinationFilesWithSameName = destFiles.Count(f => f.ToLower() == sourceFiles[i].Replace(sourceRoot, "").ToLower());
                 if (numOfDestinationFilesWithSameName == 0)
                 {
                     string message = "File " + sourceFiles[i] + " doesn't exist at destination (" + destFolder + "). That is usually normal.";
@@ -747,7 +727,7 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
             }
             for (int i = 0; i < destFiles.Length; i++)
             {
-                int numOfSourceFilesWithSameName = sourceFiles.Where((string f) => f.Replace(sourceRoot, "").ToLower() == destFiles[i].ToLower()).Count<string>();
+                int numOfSourceFilesWithSameName = sourceFiles.Count(f => f.Replace(sourceRoot, "").ToLower() == destFiles[i].ToLower());
                 if (numOfSourceFilesWithSameName == 0)
                 {
                     string message = "File " + destFiles[i] + " exists only at destination, not in installation list (" + sourceFolder.FullName + "). That can happen with files in Windows folder or those that are auto-generated when station is running.";
@@ -807,7 +787,7 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
             foreach (InstFolder folder in sourceFolder.Folders)
             {
                 // Once success is false, short-circuiting skips copying the remaining subfolders.
-                success = (success && CopyFolder(folder, sourceRoot));
+                success = success && CopyFolder(folder, sourceRoot);
             }
             return success;
         }
@@ -886,7 +866,7 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                 _servicesToQuit = Utils.GetStationServices(storedLog);
                 // If no service is marked main, the null reference below is caught and only
                 // logged, and installation continues with the main service still running.
-                ServiceInfo mainServiceInfo = _servicesToQuit.Where((ServiceInfo s) => s.IsMainService).FirstOrDefault<ServiceInfo>();
+                ServiceInfo mainServiceInfo = _servicesToQuit.FirstOrDefault(s => s.IsMainService);
                 string mainServiceExecutable = mainServiceInfo.ServiceName.ToLower();
                 Utils.KillProcess(mainServiceInfo.Executable, storedLog);
             }
