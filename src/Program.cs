@@ -25,7 +25,7 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
         private static List<Service> _managedServices = null;
         private static ZenvibexLogger storedLog = ZenvibexLogger.GetLogger();
         private static LanguageRes language = LanguageRes.GetDefaultLanguage();
-        private static Timer _resetTimer = new Timer(Reset, null, -1, -1);
+        private static Timer _resetTimer = new Timer(Reset, null, Timeout.Infinite, Timeout.Infinite);
         private static bool _shouldReset = true;
         private static Modbus _modbus = null;
         private static ModbusListener _listener = null;
@@ -645,10 +645,10 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                 // The timer was created disabled. It is armed here for 10 s, and Reset runs on a
                 // pool thread while ReadLine blocks. Pressing ENTER first clears _shouldReset and
                 // disarms the timer.
-                _resetTimer.Change(10000, -1);
+                _resetTimer.Change(10000, Timeout.Infinite);
                 Console.ReadLine();
                 _shouldReset = false;
-                _resetTimer.Change(-1, -1);
+                _resetTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 Utils.Info(storedLog, "Reset was cancelled by user");
             }
         }
@@ -664,7 +664,7 @@ namespace Zenvibex.MobEl.ChargingStation.Installer
                 // The I/O controller is asked to restart the ARM board, then Windows is suspended.
                 ioc.SendRestartARMCommand();
                 Utils.SuspendWindows(storedLog);
-                _resetTimer.Change(-1, -1);
+                _resetTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 
